@@ -66,9 +66,9 @@ namespace ReliableSmelting
                 var inventory = chest.GetInventory();
                 foreach (var item in inventory.GetAllItems().ToArray())
                 {
-                    // Chest fuel is used only when the supply policy picks Chest. Prohibited names
+                    // Chest fuel is used only when the supply policy picks Chests. Prohibited names
                     // are never fed.
-                    string name = ItemName(item); bool fuel = supply == FuelSupply.Chest && station.m_fuelItem && name == Prefab(station.m_fuelItem.gameObject) && !blocked.Contains(name);
+                    string name = ItemName(item); bool fuel = supply == FuelSupply.Chests && station.m_fuelItem && name == Prefab(station.m_fuelItem.gameObject) && !blocked.Contains(name);
                     // Casts are loaded only from quality 1 items with no custom data whose prefab
                     // is the input of one of the foundry's conversions.
                     bool cast = feedCasts.Value && !blocked.Contains(name) && item.m_quality == 1 && item.m_customData.Count == 0 && station.m_conversion.Any(c => c.m_from && name == Prefab(c.m_from.gameObject));
@@ -385,7 +385,7 @@ namespace ReliableSmelting
                 foreach (var item in inventory.GetAllItems().ToArray())
                 {
                     string name = ItemName(item);
-                    bool feedFuel = supply == FuelSupply.Chest && name == fuel && !blocked.Contains(name);
+                    bool feedFuel = supply == FuelSupply.Chests && name == fuel && !blocked.Contains(name);
                     bool feedOre = Policy.CanFeed(name, accepted, blocked);
                     if (!feedFuel && !feedOre) continue;
                     while (remaining > 0 && inventory.GetAllItems().Contains(item) && item.m_stack > 0)
