@@ -19,7 +19,6 @@ public sealed class World
     public World()
     {
         foreach (var component in Object.FindObjectsByType<Component>(FindObjectsSortMode.None)) Object.Destroy(component.gameObject);
-        Time.unscaledTime += 100f;
         new GameObject("_ZNet").AddComponent<ZNet>().m_uid = LocalPeer;
         Scene = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         foreach (var name in new[] { "CopperOre", "Copper", "TinOre", "Tin", "Coal", "Wood", "FineWood", "FrozenFuel", "CastBlade", "FrostBlade", "Stone" }) Prefab(name).AddComponent<ItemDrop>().m_itemData.m_dropPrefab = Scene.GetPrefab(name);
