@@ -22,7 +22,7 @@ public sealed class World
         new GameObject("_ZNet").AddComponent<ZNet>().m_uid = LocalPeer;
         Scene = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         foreach (var name in new[] { "CopperOre", "Copper", "TinOre", "Tin", "Coal", "Wood", "FineWood", "FrozenFuel", "CastBlade", "FrostBlade", "Stone" }) Prefab(name).AddComponent<ItemDrop>().m_itemData.m_dropPrefab = Scene.GetPrefab(name);
-        Player = Object.FindObjectsByType<Player>(FindObjectsSortMode.None).FirstOrDefault() ?? new GameObject("Player").AddComponent<Player>();
+        Player = new GameObject("Player").AddComponent<Player>();
         Player.m_playerID = LocalPlayerId; Player.m_localPlayer = Player;
         foreach (var placed in new[] { false, true })
         {

@@ -50,7 +50,7 @@ public sealed class ZNetView : MonoBehaviour
 {
     readonly ZDO zdo = new ZDO();
     void Awake() => ClaimOwnership();
-    public bool IsValid() => this && zdo != null;
+    public bool IsValid() => this;
     public ZDO GetZDO() => zdo;
     public bool IsOwner() => zdo.GetOwner() == ZNet.instance.m_uid;
     public void ClaimOwnership() => zdo.SetOwner(ZNet.instance ? ZNet.instance.m_uid : 0);
