@@ -63,7 +63,7 @@ static class Policy
     /// Leaves room for one whole fuel item, e.g. 19 of 20 fits and 19.5 does not.
     /// </summary>
     internal static bool FuelFits(float current, int capacity) => current >= 0f && current + 1f <= capacity;
-    internal static bool EternalFuelSelected(string prefab, bool selected, string customItems) => selected || Array.IndexOf((customItems ?? "").Split(','), prefab) >= 0;
+    internal static bool EternalFuelSelected(string prefab, bool selected, string customItems) => selected || Parse(customItems ?? "").Contains(prefab);
     internal static void InitializeExternalFuel(Func<float> read, Action<float> write, int capacity) { var value = read(); if (capacity > 0 && !float.IsNaN(value) && !float.IsInfinity(value) && value >= 0f && value < capacity) write(value); }
     internal static bool CanFeed(string prefab, HashSet<string> recipes, HashSet<string> prohibited) => recipes.Contains(prefab) && !prohibited.Contains(prefab);
 }

@@ -107,6 +107,7 @@ public sealed class PolicyRules
     {
         Assert.True(Policy.EternalFuelSelected("smelter", true, null));
         Assert.True(Policy.EternalFuelSelected("piece_FrostKiln", false, "smelter,piece_FrostKiln"));
+        Assert.True(Policy.EternalFuelSelected("piece_FrostKiln", false, "smelter, Piece_FrostKiln"));
         Assert.False(Policy.EternalFuelSelected("piece_FrostKiln", false, "piece_FrostKil"));
         Assert.False(Policy.EternalFuelSelected("smelter", false, null));
     }
