@@ -7,10 +7,10 @@ static class FuelEternalCompatibility
     {
         // The add-on counts as managing fuel only if it is loaded and its own prefix is actually
         // on the fuel setter.
-        if (!Chainloader.PluginInfos.TryGetValue(Guid, out var own) || own.Instance == null) return false;
+        if (!Chainloader.PluginInfos.TryGetValue(Guid, out var addOn) || addOn.Instance == null) return false;
         var patches = Harmony.GetPatchInfo(fuelSetter);
         if (patches == null || !patches.Prefixes.Any(p => p.owner == Guid)) return false;
-        var config = own.Instance.Config;
+        var config = addOn.Instance.Config;
         // Only smelter and blastfurnace have a built-in toggle; other prefabs rely solely on the
         // CustomItems list.
         string toggle = prefab == "smelter" ? "AllowSmelter" : prefab == "blastfurnace" ? "AllowBlastFurnace" : null;

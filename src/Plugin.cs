@@ -266,11 +266,11 @@ namespace ReliableSmelting
             bool access = OperatingRange(machine) && Access(machine.transform.position) && piece != null && piece.IsPlacedByPlayer();
             // Scan runs only after Update has confirmed a living local player, so the local player
             // is not null here.
-            float local = Vector3.Distance(Player.m_localPlayer.transform.position, machine.transform.position), strongestOther = float.PositiveInfinity;
-            foreach (var other in Player.GetAllPlayers()) if (other != null && other != Player.m_localPlayer) strongestOther = Math.Min(strongestOther, Vector3.Distance(other.transform.position, machine.transform.position));
+            float local = Vector3.Distance(Player.m_localPlayer.transform.position, machine.transform.position), nearestOther = float.PositiveInfinity;
+            foreach (var other in Player.GetAllPlayers()) if (other != null && other != Player.m_localPlayer) nearestOther = Math.Min(nearestOther, Vector3.Distance(other.transform.position, machine.transform.position));
             // Claiming is offered only when ClaimNearbyMachines is on and MayClaim accepts the
             // distances. The returned status string is what Scan compares with "eligible".
-            return ownership.Observe(machine.GetInstanceID(), view.GetZDO().GetOwner(), view.IsOwner(), access, claimMachines.Value && OwnershipPolicy.MayClaim(local, strongestOther, playerRadius.Value), Time.unscaledTime, () => view.ClaimOwnership());
+            return ownership.Observe(machine.GetInstanceID(), view.GetZDO().GetOwner(), view.IsOwner(), access, claimMachines.Value && OwnershipPolicy.MayClaim(local, nearestOther, playerRadius.Value), Time.unscaledTime, () => view.ClaimOwnership());
         }
         /// <summary>
         /// The checks run in a fixed order and the first failure is the reported reason. Only the
@@ -396,12 +396,12 @@ namespace ReliableSmelting
                         float beforeFuel = (float)getFuel.Invoke(machine, null); int beforeQueue = (int)getQueue.Invoke(machine, null);
                         // Fuel takes precedence. Ore is queued only while the queue is below
                         // m_maxOre.
-                        bool feed = feedFuel && Policy.FuelFits(beforeFuel, machine.m_maxFuel); bool ore = !feed && feedOre && beforeQueue < machine.m_maxOre;
-                        if (!feed && !ore) break;
+                        bool useFuel = feedFuel && Policy.FuelFits(beforeFuel, machine.m_maxFuel); bool ore = !useFuel && feedOre && beforeQueue < machine.m_maxOre;
+                        if (!useFuel && !ore) break;
                         TransferItem(inventory, item,
                             () => Owned(machine) && OperatingRange(machine) && Access(machine.transform.position) && UsableChest(chest),
-                            () => feed ? (float)getFuel.Invoke(machine, null) != beforeFuel : (int)getQueue.Invoke(machine, null) != beforeQueue,
-                            () => { if (feed) setFuel.Invoke(machine, new object[] { beforeFuel + 1f }); else queueOre.Invoke(machine, new object[] { name, item.m_cheated }); });
+                            () => useFuel ? (float)getFuel.Invoke(machine, null) != beforeFuel : (int)getQueue.Invoke(machine, null) != beforeQueue,
+                            () => { if (useFuel) setFuel.Invoke(machine, new object[] { beforeFuel + 1f }); else queueOre.Invoke(machine, new object[] { name, item.m_cheated }); });
                         // The per-machine count feeds the fed-this-pass value in the diagnostics.
                         remaining--; int id = machine.GetInstanceID(); fed.TryGetValue(id, out int supplied); fed[id] = supplied + 1;
                     }
@@ -430,8 +430,8 @@ namespace ReliableSmelting
                 foreach (var machine in ordered.Take(10))
                 {
                     if (!machineStatus.TryGetValue(machine.GetInstanceID(), out string status)) status = "not-scanned";
-                    var owner = machine.GetComponent<ZNetView>();
-                    if (owner == null || !owner.IsValid()) { Logger.LogInfo("[Machine] " + Location(machine) + "; skipped=invalid-network-view"); continue; }
+                    var view = machine.GetComponent<ZNetView>();
+                    if (view == null || !view.IsValid()) { Logger.LogInfo("[Machine] " + Location(machine) + "; skipped=invalid-network-view"); continue; }
                     var accepted = new HashSet<string>(machine.m_conversion.Where(c => c.m_from != null).Select(c => Prefab(c.m_from.gameObject)), StringComparer.OrdinalIgnoreCase);
                     int queue = (int)getQueue.Invoke(machine, null);
                     fed.TryGetValue(machine.GetInstanceID(), out int supplied);
