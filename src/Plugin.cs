@@ -11,7 +11,7 @@ using UnityEngine;
 namespace ReliableSmelting
 {
     [BepInPlugin("au.quarazo.reliablesmelting", "Reliable Smelting", "0.3.1")]
-    [BepInDependency("Marfinator.FuelEternal", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FuelEternalCompatibility.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
@@ -84,7 +84,7 @@ namespace ReliableSmelting
                         // A cast counts as accepted once the chosen slot's network key holds a
                         // non-empty value. Fuel counts as accepted once the fuel level differs
                         // from the value read before.
-                        TransferItem(inventory, item, () => FoundryEligible(station) && UsableChest(chest), () => useFuel ? ((float)foundryFuel.Invoke(station, null)) != beforeFuel : view.GetZDO().GetString(slotKey, "") != "", () =>
+                        TransferItem(inventory, item, () => FoundryEligible(station) && UsableChest(chest), () => useFuel ? (float)foundryFuel.Invoke(station, null) != beforeFuel : view.GetZDO().GetString(slotKey, "") != "", () =>
                         { if (useFuel) foundrySetFuel.Invoke(station, new object[] { beforeFuel + 1f }); else addCast.Invoke(station, new object[] { 0L, name, item.m_cheated }); });
                         remaining--;
                     }
@@ -324,7 +324,7 @@ namespace ReliableSmelting
             }
             // Destroyed or inactive cached objects are dropped here, because caches are refreshed
             // only at discovery.
-            var loadedMachines = cachedMachines.Cast<Component>().Concat(cachedFoundries.Cast<Component>()).Where(s => s != null && s.gameObject.activeInHierarchy).ToArray();
+            var loadedMachines = cachedMachines.Cast<Component>().Concat(cachedFoundries).Where(s => s != null && s.gameObject.activeInHierarchy).ToArray();
             ownership.Prune(new HashSet<int>(loadedMachines.Select(s => s.GetInstanceID())));
             machineStatus.Clear(); foreach (var station in loadedMachines) machineStatus[station.GetInstanceID()] = PrepareMachine(station);
             // Only machines whose status is "eligible" and that are still locally owned are

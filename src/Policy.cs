@@ -10,7 +10,7 @@ sealed class OwnershipPolicy
 {
     internal const float SettleSeconds = 3f, RetrySeconds = 30f;
     sealed class State { public long Owner; public float Since, NextClaim; public bool Observed; }
-    readonly System.Collections.Generic.Dictionary<int, State> states = new System.Collections.Generic.Dictionary<int, State>();
+    readonly Dictionary<int, State> states = new Dictionary<int, State>();
     /// <summary>
     /// The other player must be more than one unit farther away than us; an equal or near-equal
     /// distance never claims. A negative local distance means no reading and never claims.
@@ -40,7 +40,7 @@ sealed class OwnershipPolicy
     /// Drops state for stations that are not in the live set, so the dictionary does not grow
     /// without bound.
     /// </summary>
-    internal void Prune(System.Collections.Generic.HashSet<int> live) { var stale = new System.Collections.Generic.List<int>(); foreach (var key in states.Keys) if (!live.Contains(key)) stale.Add(key); foreach (var key in stale) states.Remove(key); }
+    internal void Prune(HashSet<int> live) { var stale = new List<int>(); foreach (var key in states.Keys) if (!live.Contains(key)) stale.Add(key); foreach (var key in stale) states.Remove(key); }
     internal void Clear() => states.Clear();
 }
 
